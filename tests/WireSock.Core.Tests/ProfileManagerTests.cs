@@ -44,7 +44,7 @@ namespace WireSock.Core.Tests
 		[Fact]
 		public void ImportCopiesAFileAndWritesABody()
 		{
-			var source = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Office.conf");
+			var source = Path.Combine(Directory.CreateDirectory(PathOf("import")).FullName, "Office.conf");
 			File.WriteAllText(source, Body);
 
 			_manager.ImportProfileFromFile(source);
