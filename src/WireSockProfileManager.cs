@@ -121,8 +121,15 @@ namespace WireSock.Core
 
 			var strNewProfilePath = GetProfilePath(strProfileName);
 
-			// Should copy to WireSock profiles directory
-			File.Copy(strFullPathToProfile, strNewProfilePath);
+			// Should copy to WireSock profiles directory, encrypted when encryption is enabled
+			if (EncryptionEnabled)
+			{
+				EncryptedFile.WriteAllBytes(strNewProfilePath, File.ReadAllBytes(strFullPathToProfile));
+			}
+			else
+			{
+				File.Copy(strFullPathToProfile, strNewProfilePath);
+			}
 		}
 
 		public void ImportProfileFromString(string profileName, string profileBody)
@@ -261,6 +268,9 @@ namespace WireSock.Core
 			}
 
 			var files = Directory.GetFiles(_profileDirectory);
+			// A profile that fails keeps its old file while the others go on; the first failure is
+			// thrown at the end.
+			Exception failure = null;
 			if (encrypt)
 			{
 				foreach (var file in files)
@@ -276,8 +286,9 @@ namespace WireSock.Core
 							// failure never loses the only copy.
 							File.Delete(file);
 						}
-						catch (Exception)
+						catch (Exception e)
 						{
+							failure ??= e;
 						}
 					}
 				}
@@ -295,11 +306,17 @@ namespace WireSock.Core
 							File.WriteAllBytes(Path.Combine(_profileDirectory, fileName + ProfileExtension), bytes);
 							File.Delete(file);
 						}
-						catch (Exception)
+						catch (Exception e)
 						{
+							failure ??= e;
 						}
 					}
 				}
+			}
+
+			if (failure != null)
+			{
+				throw failure;
 			}
 		}
 	}

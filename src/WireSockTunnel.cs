@@ -116,6 +116,7 @@ namespace WireSock.Core
 			//check to see if the resultant handle is invalid, if so throw exception.
 			if (_hTunnel == IntPtr.Zero)
 			{
+				_eventLoggerHandle.Free();
 				throw new TypeLoadException();
 			}
 
@@ -286,7 +287,7 @@ namespace WireSock.Core
 			    connectionOptions.FallbackIpAddress != null &&
 			    endpoint.Contains(':'))
 			{
-				endpoint = $"{connectionOptions.FallbackIpAddress}:{endpoint[(endpoint.IndexOf(':') + 1)..]}";
+				endpoint = $"{connectionOptions.FallbackIpAddress}:{endpoint[(endpoint.LastIndexOf(':') + 1)..]}";
 			}
 
 			WgbPeerParams peerParams = new WgbPeerParams
@@ -349,7 +350,7 @@ namespace WireSock.Core
 			    extraParams.socks5.proxy.Contains(':'))
 			{
 				extraParams.socks5.proxy = $"{connectionOptions.FallbackSocks5ProxyAddress}:" +
-				                                 $"{extraParams.socks5.proxy[(extraParams.socks5.proxy.IndexOf(':') + 1)..]}";
+				                                 $"{extraParams.socks5.proxy[(extraParams.socks5.proxy.LastIndexOf(':') + 1)..]}";
 			}
 
 			try
@@ -387,8 +388,9 @@ namespace WireSock.Core
 					return false;
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				LastError = e.HResult;
 				DropTunnel(_hTunnel, keepNetworkLock: connectionOptions.KillSwitchEnabled);
 				if (IsAdapterMode)
 				{
@@ -539,8 +541,8 @@ namespace WireSock.Core
 					_eventLoggerHandle.Free();
 				}
 
-				// Clearing it makes later native events go nowhere.
-				_this = null;
+				// Cleared only if this is still the latest instance, so a newer one keeps its events.
+				Interlocked.CompareExchange(ref _this, null, this);
 
 				_disposed = true;
 			}

@@ -148,6 +148,10 @@ namespace WireSock.Core.Tests
 			_manager.SaveProfile(profile);
 			Assert.Equal(text, _manager.LoadProfileToString("Work"));
 			_manager.RemoveProfile("Work");
+			var source = Path.Combine(Directory.CreateDirectory(PathOf("import")).FullName, "Office.conf");
+			File.WriteAllText(source, Body);
+			_manager.ImportProfileFromFile(source);
+			Assert.Equal(Body, _manager.LoadProfileToString("Office"));
 
 			_manager.EncryptDecryptProfiles(false);
 			Assert.Equal(text, File.ReadAllText(PathOf("Home.conf")));

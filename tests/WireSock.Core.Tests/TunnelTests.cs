@@ -134,6 +134,13 @@ namespace WireSock.Core.Tests
 
 			// The engine's own TunnelCreated event is not one of them.
 			Assert.Equal(new[] { WgbTunnelEventType.Connected, WgbTunnelEventType.Disconnected }, events);
+
+			// Disposing an earlier tunnel leaves the events with the newest one.
+			using var newer = Open();
+			newer.TunnelEvent += (sender, type, status) => events.Add(type);
+			tunnel.Dispose();
+			newer.Connect(Profile(), new WireSockConnectionOptions());
+			Assert.Equal(WgbTunnelEventType.Connected, events[^1]);
 		}
 
 		[Fact]
