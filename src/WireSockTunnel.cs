@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using static WireSock.Core.WgBoosterDll;
-using int32_t = int;
 using WgbConnectParams = WireSock.Core.WgBoosterDll.WgbInterfaceEx;
 using WgbPeerParams = WireSock.Core.WgBoosterDll.WgbPeer;
 using WgbSocks5Params = WireSock.Core.WgBoosterDll.WgbSocks5;
